@@ -33,8 +33,9 @@ partial class Module1
     [FixedAddressValueType]
     internal static c.Progress perAppDomainProgress;
 
+    // The exit lists are void**: Mono cannot compile a pointer to a function pointer type.
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void** __onexitend_app_domain;
 
     [FixedAddressValueType]
     internal static unsafe void* lockHandle;
@@ -46,7 +47,50 @@ partial class Module1
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void** __onexitbegin_app_domain;
+
+    // Live initializations; the last one out uninitializes the default domain.
+    internal static int gr;
+
+    // The per-process part and the native part are done; the native part was started here.
+    internal static bool gq;
+
+    internal static bool gx;
+
+    internal static bool gu;
+
+    // The default domain was entered.
+    internal static bool go;
+
+    // The per-process exit list: encoded start and end, and its size.
+    internal static unsafe void** hh;
+
+    internal static unsafe void** hl;
+
+    internal static uint hi;
+
+    // No DllMain call is under way.
+    internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
+
+    internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+
+    /// <summary>
+    /// The module's start: runs once, on first use of the module.
+    /// </summary>
+    [SecuritySafeCritical]
+    static unsafe Module1()
+    {
+        c.LanguageSupport languageSupport;
+        ConstructLanguageSupport(&languageSupport);
+        try
+        {
+            Initialize(&languageSupport);
+        }
+        finally
+        {
+            DestroyLanguageSupport(&languageSupport);
+        }
+    }
 
     [DllImport("KERNEL32.dll", EntryPoint="DecodePointer")]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -60,62 +104,62 @@ partial class Module1
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static unsafe extern void* EncodePointer(void* _Ptr);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void free(void* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* malloc(uint p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* realloc(void* p0, uint p1);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* calloc(uint p0, uint p1);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void abort();
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ftell(_iobuf* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int fseek(_iobuf* p0, int p1, int p2);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int feof(_iobuf* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ferror(_iobuf* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint fread(void* p0, uint p1, uint p2, _iobuf* p3);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int strncat_s(sbyte* p0, uint p1, sbyte* p2, uint p3);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
@@ -184,7 +228,7 @@ partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void deleteArray(void* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
@@ -201,17 +245,17 @@ partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0, uint p1);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
@@ -224,47 +268,47 @@ partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe sbyte* vpx_codec_error(vpx_codec_ctx* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe _iobuf* fopen(sbyte* p0, sbyte* p1);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int fclose(_iobuf* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int _fileno(_iobuf* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int _setmode(int p0, int p1);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void exit(int p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void rewind(_iobuf* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport("KERNEL32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int QueryPerformanceCounter(_LARGE_INTEGER* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport("KERNEL32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int QueryPerformanceFrequency(_LARGE_INTEGER* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe _iobuf* __acrt_iob_func(uint p0);
@@ -273,12 +317,12 @@ partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* _getFiberPtrId();
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
-    [DllImport(@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport("KERNEL32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void Sleep(uint p0);
@@ -287,12 +331,12 @@ partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-    [DllImport(@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcrt", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void terminate();
@@ -317,6 +361,155 @@ partial class Module1
         }
         free(ptr);
         return null;
+    }
+
+    /// <summary>
+    /// A hierarchical allocator over ho. A null ptr allocates a block of len bytes; a len of 0
+    /// frees ptr and every block attached under it.
+    /// </summary>
+    internal static unsafe void* halloc(void* ptr, uint len)
+    {
+        void** block;
+        // A 24-byte header comes first: the first child at 0, the next sibling at 8, and at 16 the
+        // slot that points at this block (the parent's first-child field or a sibling's next).
+        if (ptr == null)
+        {
+            block = (void**)ho(null, len + 24);
+            if (block == null)
+            {
+                return null;
+            }
+            block[0] = null;
+            block[1] = null;
+            block[2] = null;
+            return (void*)((nint)block + 24);
+        }
+        // Only freeing is asked of an existing block.
+        if (len != 0)
+        {
+            return null;
+        }
+        block = (void**)((nint)ptr - 24);
+        // Each child unlinks itself as it goes, so the first child is freed until none is left.
+        while (block[0] != null)
+        {
+            halloc((void*)((nint)block[0] + 24), 0);
+        }
+        if (block[2] != null)
+        {
+            *(void**)block[2] = block[1];
+            if (block[1] != null)
+            {
+                ((void**)block[1])[2] = block[2];
+            }
+        }
+        ho((void*)block, 0);
+        return null;
+    }
+
+    /// <summary>
+    /// A zeroed block of size bytes attached under pool, so that it is freed with pool.
+    /// </summary>
+    internal static unsafe void* hq(uint size, void* pool)
+    {
+        void* ptr;
+        void** block;
+        void** parent;
+        uint num;
+        ptr = halloc(null, size);
+        if (ptr == null)
+        {
+            return null;
+        }
+        for (num = 0; num < size; num++)
+        {
+            ((byte*)ptr)[num] = 0;
+        }
+        if (pool != null)
+        {
+            block = (void**)((nint)ptr - 24);
+            parent = (void**)((nint)pool - 24);
+            // The new block becomes the parent's first child.
+            block[1] = parent[0];
+            if (parent[0] != null)
+            {
+                ((void**)parent[0])[2] = &block[1];
+            }
+            parent[0] = block;
+            block[2] = parent;
+        }
+        return ptr;
+    }
+
+    /// <summary>
+    /// Reads an EBML variable-length integer. The highest set bit of the first byte gives the
+    /// length, 1 to 8 bytes; MASK_FIRST_BIT clears that marker bit, MASK_NONE keeps it. Returns 1,
+    /// or the read's 0 or -1; a zero first byte is an error, -1.
+    /// </summary>
+    internal static unsafe int ht(nestegg_io* io, ulong* value, ulong* length, vint_mask maskflag)
+    {
+        byte b;
+        int num;
+        ulong len, mask;
+        num = StdioRead(io, &b, 1);
+        if (num != 1)
+        {
+            return num;
+        }
+        len = 1;
+        mask = 0x80;
+        while ((b & mask) == 0)
+        {
+            if (len == 8)
+            {
+                return -1;
+            }
+            len++;
+            mask >>= 1;
+        }
+        if (length != null)
+        {
+            *length = len;
+        }
+        if (maskflag == vint_mask.MASK_FIRST_BIT)
+        {
+            b = (byte)(b & ~mask);
+        }
+        *value = b;
+        // The other bytes follow, most significant first.
+        while (--len != 0)
+        {
+            num = StdioRead(io, &b, 1);
+            if (num != 1)
+            {
+                return num;
+            }
+            *value = (*value << 8) | b;
+        }
+        return 1;
+    }
+
+    /// <summary>
+    /// Reads a Xiph lace value: bytes are added up until one below 255, which counts too. consumed
+    /// grows by the bytes read. Returns 1, or the read's 0 or -1.
+    /// </summary>
+    internal static unsafe int ih(nestegg_io* io, ulong* value, uint* consumed)
+    {
+        byte b;
+        int num;
+        *value = 0;
+        do
+        {
+            num = StdioRead(io, &b, 1);
+            if (num != 1)
+            {
+                return num;
+            }
+            *consumed += 1;
+            *value += b;
+        }
+        while (b == 255);
+        return 1;
     }
 
     /// <summary>
@@ -422,7 +615,7 @@ partial class Module1
         {
             return -1;
         }
-        *(int*)((nint)s + 8) = *(int*)((nint)ctx + 32);
+        *(nint*)((nint)s + 8) = *(nint*)((nint)ctx + 32);
         *(long*)((nint)s + 16) = *(long*)((nint)ctx + 16);
         *(long*)((nint)s + 24) = *(long*)((nint)ctx + 24);
         return 0;
@@ -434,7 +627,7 @@ partial class Module1
         // only when the seek succeeds, so a failed restore leaves ctx as it was.
         if (StdioSeek(*(nestegg_io**)ctx, *(long*)s, 0) == 0)
         {
-            *(int*)((nint)ctx + 32) = *(int*)((nint)s + 8);
+            *(nint*)((nint)ctx + 32) = *(nint*)((nint)s + 8);
             *(long*)((nint)ctx + 16) = *(long*)((nint)s + 16);
             *(long*)((nint)ctx + 24) = *(long*)((nint)s + 24);
             return 0;
@@ -533,14 +726,14 @@ partial class Module1
         // The list at offset 32 is walked by reading each node's first field as the next node and
         // then freeing the node. It is emptied before ctx is freed because its head lives inside
         // ctx.
-        if (*(int*)((nint)ctx + 32) != 0)
+        if (*(nint*)((nint)ctx + 32) != 0)
         {
             while (true)
             {
                 ptr = *(list_node**)((nint)ctx + 32);
-                *(int*)((nint)ctx + 32) = *(int*)ptr;
+                *(nint*)((nint)ctx + 32) = *(nint*)ptr;
                 free((void*)ptr);
-                if (*(int*)((nint)ctx + 32) == 0)
+                if (*(nint*)((nint)ctx + 32) == 0)
                 {
                     break;
                 }
@@ -562,17 +755,17 @@ partial class Module1
     internal static unsafe void nestegg_free_packet(nestegg_packet* pkt)
     {
         frame* ptr;
-        // Frames form a list linked through offset 8. Each frame's data buffer at offset 0 is
+        // Frames form a list linked through offset 16. Each frame's data buffer at offset 0 is
         // freed before the frame itself, and the packet is freed only after the whole list.
-        if (*(int*)((nint)pkt + 16) != 0)
+        if (*(nint*)((nint)pkt + 16) != 0)
         {
             while (true)
             {
                 ptr = *(frame**)((nint)pkt + 16);
-                *(int*)((nint)pkt + 16) = *(int*)((nint)ptr + 8);
+                *(nint*)((nint)pkt + 16) = *(nint*)((nint)ptr + 16);
                 free(*(void**)ptr);
                 free((void*)ptr);
-                if (*(int*)((nint)pkt + 16) == 0)
+                if (*(nint*)((nint)pkt + 16) == 0)
                 {
                     break;
                 }
@@ -607,7 +800,7 @@ partial class Module1
             while (true)
             {
                 *(int*)count = *(int*)count + 1;
-                ptr = *(frame**)((nint)ptr + 8);
+                ptr = *(frame**)((nint)ptr + 16);
                 if (ptr == null)
                 {
                     break;
@@ -626,18 +819,18 @@ partial class Module1
         uint num;
         ptr = *(frame**)((nint)pkt + 16);
         num = 0;
-        *(int*)data = 0;
+        *(nint*)data = 0;
         *(int*)length = 0;
         while (ptr != null)
         {
             if (num == item)
             {
-                *(int*)data = *(int*)ptr;
-                *(int*)length = *(int*)((nint)ptr + 4);
+                *(nint*)data = *(nint*)ptr;
+                *(int*)length = *(int*)((nint)ptr + 8);
                 return 0;
             }
             num++;
-            ptr = *(frame**)((nint)ptr + 8);
+            ptr = *(frame**)((nint)ptr + 16);
         }
         return -1;
     }
@@ -789,6 +982,59 @@ partial class Module1
         _ = SetHandleString((bt*)pThis, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
         return;
+    }
+
+    [SecurityCritical]
+    internal static unsafe void jv(c.LanguageSupport* pThis)
+    {
+        _ = SetHandleString((bt*)pThis, "The C++ module failed to load during appdomain initialization.\n");
+        isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
+        if (NeedsInitialization())
+        {
+            InitializeDefaultAppDomain(pThis);
+        }
+        _ = SetHandleString((bt*)pThis, "The C++ module failed to load while setting up the appdomain exit list.\n");
+        perAppDomainProgress = c.Progress.Started;
+        _initatexit_app_domain();
+        perAppDomainProgress = c.Progress.Initialized;
+        InitializeUninitializer(pThis);
+        entered = 1;
+    }
+
+    /// <summary>
+    /// The default domain's part: the per-process exit list.
+    /// </summary>
+    [SecurityCritical]
+    internal static void jh()
+    {
+        perProcessProgress = c.Progress.Started;
+        _initatexit_m();
+        perProcessProgress = c.Progress.Initialized;
+        gq = true;
+        go = true;
+    }
+
+    // There is a per-process part: the exit list.
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool jd()
+    {
+        return true;
+    }
+
+    // A managed module has no native initializers.
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool je()
+    {
+        return false;
+    }
+
+    [SecurityCritical]
+    internal static unsafe void jy()
+    {
+        if (NeedsUninitialization())
+        {
+            UninitializeDefaultDomain(null);
+        }
     }
 
     [SecurityCritical]
@@ -990,6 +1236,46 @@ partial class Module1
         kl(value);
     }
 
+    [SecurityCritical]
+    internal static unsafe void kl(object value)
+    {
+        ValueType lockValue;
+        GCHandle gCHandle;
+        lockValue = GetLock();
+        // The handle is allocated the first time; after that only its target changes.
+        if (lockValue == null)
+        {
+            lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+            return;
+        }
+        gCHandle = (GCHandle)lockValue;
+        gCHandle.Target = value;
+    }
+
+    [SecurityCritical]
+    internal static object km()
+    {
+        ValueType lockValue;
+        lockValue = GetLock();
+        if (lockValue == null)
+        {
+            return null;
+        }
+        return ((GCHandle)lockValue).Target;
+    }
+
+    [SecurityCritical]
+    internal static unsafe void kn()
+    {
+        ValueType lockValue;
+        lockValue = GetLock();
+        if (lockValue != null)
+        {
+            ((GCHandle)lockValue).Free();
+            lockHandle = null;
+        }
+    }
+
     [DebuggerStepThrough]
     [SecurityCritical]
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1063,7 +1349,7 @@ partial class Module1
             value = Marshal.AllocHGlobal(128);
             // The list start is kept encoded with EncodePointer and must go through DecodePointer
             // before use. A start equal to the end marks an empty list.
-            hh = (delegate*<void>*)EncodePointer(value.ToPointer());
+            hh = (void**)EncodePointer(value.ToPointer());
             hl = hh;
             hi = 32;
             num = 1;
@@ -1083,11 +1369,49 @@ partial class Module1
             value = Marshal.AllocHGlobal(128);
             // Same 128-byte, 32-entry encoded list as in _initatexit_m, held in the
             // __onexit*_app_domain fields.
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(value.ToPointer());
+            __onexitbegin_app_domain = (void**)EncodePointer(value.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32;
         }
         return 1;
+    }
+
+    [SecurityCritical]
+    internal static unsafe void _exit_callback()
+    {
+        RunExitList(ref hh, ref hl, ref hi);
+    }
+
+    [SecurityCritical]
+    internal static unsafe void _app_exit_callback()
+    {
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+    }
+
+    /// <summary>
+    /// Runs an encoded exit list newest first, frees it, clears its fields and releases the lock
+    /// reference that _initatexit_* took. A list that was never set up has size 0.
+    /// </summary>
+    [SecurityCritical]
+    internal static unsafe void RunExitList(ref void** begin, ref void** end, ref uint size)
+    {
+        void** first, ptr;
+        if (size == 0)
+        {
+            return;
+        }
+        first = (void**)DecodePointer(begin);
+        ptr = (void**)DecodePointer(end);
+        while (ptr > first)
+        {
+            ptr--;
+            ((delegate*<void>)*ptr)();
+        }
+        Marshal.FreeHGlobal(new IntPtr(first));
+        begin = null;
+        end = null;
+        size = 0;
+        ExitLock();
     }
 
     [DebuggerStepThrough]
