@@ -164,58 +164,72 @@ partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_image* vpx_codec_get_frame(vpx_codec_ctx* p0, void** p1);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_err_t vpx_codec_decode(vpx_codec_ctx* p0, byte* p1, uint p2, void* p3, int p4);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_iface* vpx_codec_vp8_dx();
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_err_t vpx_codec_dec_init_ver(vpx_codec_ctx* p0, vpx_codec_iface* p1, vpx_codec_dec_cfg* p2, int p3, int p4);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_cx_pkt* vpx_codec_get_cx_data(vpx_codec_ctx* p0, void** p1);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_err_t vpx_codec_encode(vpx_codec_ctx* p0, vpx_image* p1, long p2, uint p3, int p4, uint p5);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_err_t vpx_codec_destroy(vpx_codec_ctx* p0);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void vpx_img_free(vpx_image* p0);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_err_t vpx_codec_enc_init_ver(vpx_codec_ctx* p0, vpx_codec_iface* p1, vpx_codec_enc_cfg* p2, int p3, int p4);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe sbyte* vpx_codec_err_to_string(vpx_codec_err_t p0);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_iface* vpx_codec_vp8_cx();
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_codec_err_t vpx_codec_enc_config_default(vpx_codec_iface* p0, vpx_codec_enc_cfg* p1, uint p2);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe vpx_image* vpx_img_alloc(vpx_image* p0, vpx_img_fmt p1, uint p2, uint p3, uint p4);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe sbyte* vpx_codec_version_str();
@@ -260,10 +274,12 @@ partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe sbyte* vpx_codec_error_detail(vpx_codec_ctx* p0);
 
+    [DllImport(@"vpx", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe sbyte* vpx_codec_error(vpx_codec_ctx* p0);
