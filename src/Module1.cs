@@ -13,25 +13,25 @@ partial class Module1
     /// process, so native code may hold pointers to them.
     /// </summary>
     [FixedAddressValueType]
-    internal static c.Progress vtablesProgress;
+    internal static CrtImplementationDetails.Progress vtablesProgress;
 
     [FixedAddressValueType]
     internal static int uninitialized;
 
     [FixedAddressValueType]
-    internal static c.Progress nativeProgress;
+    internal static CrtImplementationDetails.Progress nativeProgress;
 
     [FixedAddressValueType]
     internal static int entered;
 
     [FixedAddressValueType]
-    internal static c.Progress perProcessProgress;
+    internal static CrtImplementationDetails.Progress perProcessProgress;
 
     [FixedAddressValueType]
     internal static bool isDefaultDomain;
 
     [FixedAddressValueType]
-    internal static c.Progress perAppDomainProgress;
+    internal static CrtImplementationDetails.Progress perAppDomainProgress;
 
     // The exit lists are void**: Mono cannot compile a pointer to a function pointer type.
     [FixedAddressValueType]
@@ -80,7 +80,7 @@ partial class Module1
     [SecuritySafeCritical]
     static unsafe Module1()
     {
-        c.LanguageSupport languageSupport;
+        CrtImplementationDetails.LanguageSupport languageSupport;
         ConstructLanguageSupport(&languageSupport);
         try
         {
@@ -887,22 +887,22 @@ partial class Module1
     {
         Exception innerException2;
         innerException2 = nestedException;
-        throw new c.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, innerException2);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, innerException2);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new c.ModuleLoadException(errorMessage);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
     {
-        throw new c.ModuleLoadException(errorMessage, innerException);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterModuleUninitializer(System.EventHandler handler)
     {
-        c.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [SecuritySafeCritical]
@@ -961,58 +961,58 @@ partial class Module1
 
     internal static void ResetPerAppDomainProgress()
     {
-        perAppDomainProgress = c.Progress.Uninitialized;
+        perAppDomainProgress = CrtImplementationDetails.Progress.Uninitialized;
         return;
     }
 
     internal static void ResetPerProcessProgress()
     {
-        perProcessProgress = c.Progress.Uninitialized;
+        perProcessProgress = CrtImplementationDetails.Progress.Uninitialized;
         return;
     }
 
     internal static void ResetVtablesProgress()
     {
-        vtablesProgress = c.Progress.Uninitialized;
+        vtablesProgress = CrtImplementationDetails.Progress.Uninitialized;
         return;
     }
 
     internal static void ResetNativeProgress()
     {
-        nativeProgress = c.Progress.Uninitialized;
+        nativeProgress = CrtImplementationDetails.Progress.Uninitialized;
         return;
     }
 
     [SecuritySafeCritical]
-    internal static unsafe void InitializeDefaultAppDomain(c.LanguageSupport* pThis)
+    internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* pThis)
     {
-        _ = SetHandleString((bt*)pThis, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         jh();
         return;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void InitializeUninitializer(c.LanguageSupport* pThis)
+    internal unsafe static void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* pThis)
     {
-        _ = SetHandleString((bt*)pThis, "The C++ module failed to load during registration for the unload events.\n");
+        _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
         return;
     }
 
     [SecurityCritical]
-    internal static unsafe void jv(c.LanguageSupport* pThis)
+    internal static unsafe void jv(CrtImplementationDetails.LanguageSupport* pThis)
     {
-        _ = SetHandleString((bt*)pThis, "The C++ module failed to load during appdomain initialization.\n");
+        _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load during appdomain initialization.\n");
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (NeedsInitialization())
         {
             InitializeDefaultAppDomain(pThis);
         }
-        _ = SetHandleString((bt*)pThis, "The C++ module failed to load while setting up the appdomain exit list.\n");
-        perAppDomainProgress = c.Progress.Started;
+        _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load while setting up the appdomain exit list.\n");
+        perAppDomainProgress = CrtImplementationDetails.Progress.Started;
         _initatexit_app_domain();
-        perAppDomainProgress = c.Progress.Initialized;
+        perAppDomainProgress = CrtImplementationDetails.Progress.Initialized;
         InitializeUninitializer(pThis);
         entered = 1;
     }
@@ -1023,9 +1023,9 @@ partial class Module1
     [SecurityCritical]
     internal static void jh()
     {
-        perProcessProgress = c.Progress.Started;
+        perProcessProgress = CrtImplementationDetails.Progress.Started;
         _initatexit_m();
-        perProcessProgress = c.Progress.Initialized;
+        perProcessProgress = CrtImplementationDetails.Progress.Initialized;
         gq = true;
         go = true;
     }
@@ -1107,7 +1107,7 @@ partial class Module1
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
-    internal static unsafe void Cleanup(c.LanguageSupport* pThis, Exception innerException)
+    internal static unsafe void Cleanup(CrtImplementationDetails.LanguageSupport* pThis, Exception innerException)
     {
         try
         {
@@ -1132,22 +1132,22 @@ partial class Module1
     }
 
     [SecurityCritical]
-    internal unsafe static c.LanguageSupport* ConstructLanguageSupport(c.LanguageSupport* A_0)
+    internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* A_0)
     {
-        AllocateHandle((bt*)A_0);
+        AllocateHandle((StringHandle*)A_0);
         return A_0;
     }
 
     [SecurityCritical]
-    internal unsafe static void DestroyLanguageSupport(c.LanguageSupport* A_0)
+    internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* A_0)
     {
-        FreeHandle((bt*)A_0);
+        FreeHandle((StringHandle*)A_0);
     }
 
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
-    internal static unsafe void Initialize(c.LanguageSupport* pThis)
+    internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* pThis)
     {
         bool cleanupModuleEventsRegistration = false;
         RuntimeHelpers.PrepareConstrainedRegions();
@@ -1155,7 +1155,7 @@ partial class Module1
         {
             // Each stage overwrites the message in the handle, so a failure reports the last stage
             // reached.
-            _ = SetHandleString((bt*)pThis, "The C++ module failed to load.\n");
+            _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load.\n");
             // The increment sits in the finally block of a constrained region, so it and the flag
             // are set together even if the thread is aborted. Cleanup then undoes one increment,
             // and only if it happened.
@@ -1178,7 +1178,7 @@ partial class Module1
                 Cleanup(pThis, ex);
             }
             // The thrown message is whatever the handle held when the failure occurred.
-            ThrowModuleLoadException(GetHandleString((bt*)pThis), ex);
+            ThrowModuleLoadException(GetHandleString((StringHandle*)pThis), ex);
             return;
         }
         catch
@@ -1187,16 +1187,16 @@ partial class Module1
             {
                 Cleanup(pThis, null);
             }
-            ThrowModuleLoadException(GetHandleString((bt*)pThis), null);
+            ThrowModuleLoadException(GetHandleString((StringHandle*)pThis), null);
             return;
         }
     }
 
     [SecuritySafeCritical]
-    internal unsafe static string GetHandleString(bt* pThis)
+    internal unsafe static string GetHandleString(StringHandle* pThis)
     {
         GCHandle gCHandle;
-        // The GCHandle value is kept in the first field of the bt block. AllocateHandle creates it
+        // The GCHandle value is kept in the first field of the StringHandle. AllocateHandle creates it
         // with a null target, and SetHandleString only replaces that target.
         gCHandle = (GCHandle)new IntPtr(*(int*)pThis);
         return (string)gCHandle.Target;
@@ -1204,7 +1204,7 @@ partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static bt* SetHandleString(bt* pThis, string t)
+    internal unsafe static StringHandle* SetHandleString(StringHandle* pThis, string t)
     {
         GCHandle gCHandle;
         gCHandle = (GCHandle)new IntPtr(*(int*)pThis);
@@ -1214,7 +1214,7 @@ partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeHandle(bt* pThis)
+    internal unsafe static void FreeHandle(StringHandle* pThis)
     {
         GCHandle gCHandle;
         gCHandle = (GCHandle)new IntPtr(*(int*)pThis);
@@ -1225,7 +1225,7 @@ partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static bt* AllocateHandle(bt* pThis)
+    internal unsafe static StringHandle* AllocateHandle(StringHandle* pThis)
     {
         IntPtr value;
         value = (IntPtr)GCHandle.Alloc(null);
@@ -1433,9 +1433,9 @@ partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetThisModuleHandle()
     {
-        // The module is found through c.ThisModule, so tokens resolve against the module that
+        // The module is found through CrtImplementationDetails.ThisModule, so tokens resolve against the module that
         // defines that type.
-        return typeof(c.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     [DebuggerStepThrough]

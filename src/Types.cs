@@ -36,7 +36,7 @@ internal struct __std_exception_data
 
 // One GCHandle slot.
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct bt
+internal struct StringHandle
 {
 }
 
@@ -144,7 +144,7 @@ namespace VP8
     }
 }
 
-namespace c
+namespace CrtImplementationDetails
 {
     internal enum Progress
     {
@@ -153,7 +153,7 @@ namespace c
         Initialized
     }
 
-    // The message handle (a bt) at 0.
+    // The message handle (a StringHandle) at 0.
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct LanguageSupport
     {

@@ -45,8 +45,8 @@ public unsafe class ModuleTests
     {
         // First use of the module runs its start.
         Assert.Equal(1, Module1.entered);
-        Assert.Equal(c.Progress.Initialized, Module1.perAppDomainProgress);
-        Assert.Equal(c.Progress.Initialized, Module1.perProcessProgress);
+        Assert.Equal(CrtImplementationDetails.Progress.Initialized, Module1.perAppDomainProgress);
+        Assert.Equal(CrtImplementationDetails.Progress.Initialized, Module1.perProcessProgress);
         Assert.True(Module1.gq);
         Assert.Equal(32u, Module1.hi);
         Assert.Equal(32u, Module1.__exit_list_size_app_domain);
