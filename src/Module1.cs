@@ -50,24 +50,22 @@ partial class Module1
     internal static unsafe void** __onexitbegin_app_domain;
 
     // Live initializations; the last one out uninitializes the default domain.
-    internal static int gr;
+    internal static int initializationCount;
 
-    // The per-process part and the native part are done; the native part was started here.
-    internal static bool gq;
+    internal static bool initializedPerProcess;
 
-    internal static bool gx;
+    internal static bool initializedNative;
 
-    internal static bool gu;
+    internal static bool initializedNativeHere;
 
-    // The default domain was entered.
-    internal static bool go;
+    internal static bool enteredDefaultDomain;
 
     // The per-process exit list: encoded start and end, and its size.
-    internal static unsafe void** hh;
+    internal static unsafe void** __onexitbegin_m;
 
-    internal static unsafe void** hl;
+    internal static unsafe void** __onexitend_m;
 
-    internal static uint hi;
+    internal static uint __exit_list_size;
 
     // No DllMain call is under way.
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
@@ -932,13 +930,13 @@ partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return jd() && !gq || je() && !gx && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_state_unknown;
+        return jd() && !initializedPerProcess || je() && !initializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_state_unknown;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return go;
+        return enteredDefaultDomain;
     }
 
     internal static void ResetEntered()
@@ -1026,8 +1024,8 @@ partial class Module1
         perProcessProgress = CrtImplementationDetails.Progress.Started;
         _initatexit_m();
         perProcessProgress = CrtImplementationDetails.Progress.Initialized;
-        gq = true;
-        go = true;
+        initializedPerProcess = true;
+        enteredDefaultDomain = true;
     }
 
     // There is a per-process part: the exit list.
@@ -1063,16 +1061,16 @@ partial class Module1
     internal static unsafe int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        gq = false;
-        if (gu)
+        initializedPerProcess = false;
+        if (initializedNativeHere)
         {
             _cexit();
             // Setting the native startup state back to unknown lets NeedsInitialization report
-            // true again. Clearing gu means _cexit runs at most once per setup.
+            // true again. Clearing initializedNativeHere means _cexit runs at most once per setup.
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_state_unknown;
-            gu = false;
+            initializedNativeHere = false;
         }
-        gx = false;
+        initializedNative = false;
         return 0;
     }
 
@@ -1095,7 +1093,7 @@ partial class Module1
         bool shouldCallManagedUnload;
         // Every domain decrements the shared count and runs its own exit callbacks, but only the
         // one that brings the count to zero goes on to jy.
-        shouldCallManagedUnload = Interlocked.Decrement(ref gr) == 0;
+        shouldCallManagedUnload = Interlocked.Decrement(ref initializationCount) == 0;
         UninitializeAppDomain();
         if (!shouldCallManagedUnload)
         {
@@ -1114,7 +1112,7 @@ partial class Module1
             bool shouldCallManagedUnload;
             // This mirrors DomainUnload for a failed load and balances the increment in
             // Initialize. Any exception raised here is wrapped together with the original failure.
-            shouldCallManagedUnload = Interlocked.Decrement(ref gr) == 0;
+            shouldCallManagedUnload = Interlocked.Decrement(ref initializationCount) == 0;
             UninitializeAppDomain();
             if (shouldCallManagedUnload)
             {
@@ -1165,7 +1163,7 @@ partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref gr);
+                Interlocked.Increment(ref initializationCount);
                 cleanupModuleEventsRegistration = true;
             }
             jv(pThis);
@@ -1361,13 +1359,13 @@ partial class Module1
         if (EnterLock() == flag)
         {
             IntPtr value;
-            // 128 bytes hold 32 entries, the capacity stored in hi, so each slot is 4 bytes wide.
+            // 128 bytes hold 32 entries, the capacity stored in __exit_list_size, so each slot is 4 bytes wide.
             value = Marshal.AllocHGlobal(128);
-            // The list start is kept encoded with EncodePointer and must go through DecodePointer
+            // The list start is kept encoded with EncodePointer and must enteredDefaultDomain through DecodePointer
             // before use. A start equal to the end marks an empty list.
-            hh = (void**)EncodePointer(value.ToPointer());
-            hl = hh;
-            hi = 32;
+            __onexitbegin_m = (void**)EncodePointer(value.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32;
             num = 1;
         }
         return num;
@@ -1395,7 +1393,7 @@ partial class Module1
     [SecurityCritical]
     internal static unsafe void _exit_callback()
     {
-        RunExitList(ref hh, ref hl, ref hi);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size);
     }
 
     [SecurityCritical]

@@ -47,11 +47,11 @@ public unsafe class ModuleTests
         Assert.Equal(1, Module1.entered);
         Assert.Equal(CrtImplementationDetails.Progress.Initialized, Module1.perAppDomainProgress);
         Assert.Equal(CrtImplementationDetails.Progress.Initialized, Module1.perProcessProgress);
-        Assert.True(Module1.gq);
-        Assert.Equal(32u, Module1.hi);
+        Assert.True(Module1.initializedPerProcess);
+        Assert.Equal(32u, Module1.__exit_list_size);
         Assert.Equal(32u, Module1.__exit_list_size_app_domain);
         Assert.Equal(2, Module1.lockRefCount);
-        Add(ref Module1.hl, &Third);
+        Add(ref Module1.__onexitend_m, &Third);
         Add(ref Module1.__onexitend_app_domain, &First);
         Add(ref Module1.__onexitend_app_domain, &Second);
     }
@@ -61,9 +61,9 @@ public unsafe class ModuleTests
         Add(ref Module1.__onexitend_app_domain, &First);
         Module1.DomainUnload(null, null);
         Assert.Equal(1, *Flag);
-        Assert.Equal(0u, Module1.hi);
+        Assert.Equal(0u, Module1.__exit_list_size);
         Assert.Equal(0u, Module1.__exit_list_size_app_domain);
-        Assert.False(Module1.gq);
+        Assert.False(Module1.initializedPerProcess);
         // The lock goes with the last reference.
         Assert.Equal(0, Module1.lockRefCount);
         Assert.Null(Module1.km());
