@@ -930,7 +930,7 @@ partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return jd() && !initializedPerProcess || je() && !initializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_state_unknown;
+        return HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_state_unknown;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -985,7 +985,7 @@ partial class Module1
     internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* pThis)
     {
         _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        jh();
+        InitializePerProcess();
         return;
     }
 
@@ -999,7 +999,7 @@ partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe void jv(CrtImplementationDetails.LanguageSupport* pThis)
+    internal static unsafe void InitializeAppDomain(CrtImplementationDetails.LanguageSupport* pThis)
     {
         _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load during appdomain initialization.\n");
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
@@ -1019,7 +1019,7 @@ partial class Module1
     /// The default domain's part: the per-process exit list.
     /// </summary>
     [SecurityCritical]
-    internal static void jh()
+    internal static void InitializePerProcess()
     {
         perProcessProgress = CrtImplementationDetails.Progress.Started;
         _initatexit_m();
@@ -1030,20 +1030,20 @@ partial class Module1
 
     // There is a per-process part: the exit list.
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool jd()
+    internal static bool HasPerProcess()
     {
         return true;
     }
 
     // A managed module has no native initializers.
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool je()
+    internal static bool HasNative()
     {
         return false;
     }
 
     [SecurityCritical]
-    internal static unsafe void jy()
+    internal static unsafe void ManagedUnload()
     {
         if (NeedsUninitialization())
         {
@@ -1077,7 +1077,7 @@ partial class Module1
     [PrePrepareMethod]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
-    internal static void DomainUnload(object A_0, EventArgs A_1)
+    internal static void DomainUnload(object source, EventArgs arguments)
     {
         // An entered value of 0 means nothing was set up, so there is nothing to undo.
         if (entered == 0)
@@ -1092,14 +1092,14 @@ partial class Module1
         }
         bool shouldCallManagedUnload;
         // Every domain decrements the shared count and runs its own exit callbacks, but only the
-        // one that brings the count to zero goes on to jy.
+        // one that brings the count to zero goes on to ManagedUnload.
         shouldCallManagedUnload = Interlocked.Decrement(ref initializationCount) == 0;
         UninitializeAppDomain();
         if (!shouldCallManagedUnload)
         {
             return;
         }
-        jy();
+        ManagedUnload();
     }
 
     [DebuggerStepThrough]
@@ -1116,7 +1116,7 @@ partial class Module1
             UninitializeAppDomain();
             if (shouldCallManagedUnload)
             {
-                jy();
+                ManagedUnload();
             }
         }
         catch (Exception nestedException)
@@ -1130,16 +1130,16 @@ partial class Module1
     }
 
     [SecurityCritical]
-    internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* A_0)
+    internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* pThis)
     {
-        AllocateHandle((StringHandle*)A_0);
-        return A_0;
+        AllocateHandle((StringHandle*)pThis);
+        return pThis;
     }
 
     [SecurityCritical]
-    internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* A_0)
+    internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* pThis)
     {
-        FreeHandle((StringHandle*)A_0);
+        FreeHandle((StringHandle*)pThis);
     }
 
     [DebuggerStepThrough]
@@ -1166,7 +1166,7 @@ partial class Module1
                 Interlocked.Increment(ref initializationCount);
                 cleanupModuleEventsRegistration = true;
             }
-            jv(pThis);
+            InitializeAppDomain(pThis);
             return;
         }
         catch (Exception ex)
@@ -1247,11 +1247,11 @@ partial class Module1
     internal unsafe static void SetLock(object value)
     {
         lockHandle = null;
-        kl(value);
+        SetLockTarget(value);
     }
 
     [SecurityCritical]
-    internal static unsafe void kl(object value)
+    internal static unsafe void SetLockTarget(object value)
     {
         ValueType lockValue;
         GCHandle gCHandle;
@@ -1267,7 +1267,7 @@ partial class Module1
     }
 
     [SecurityCritical]
-    internal static object km()
+    internal static object GetLockTarget()
     {
         ValueType lockValue;
         lockValue = GetLock();
@@ -1279,7 +1279,7 @@ partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe void kn()
+    internal static unsafe void FreeLockHandle()
     {
         ValueType lockValue;
         lockValue = GetLock();
@@ -1295,7 +1295,7 @@ partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        if (km() == null)
+        if (GetLockTarget() == null)
         {
             return false;
         }
@@ -1321,12 +1321,12 @@ partial class Module1
     internal static void RemoveLockRef()
     {
         lockRefCount--;
-        // Only the call that brings the count to zero reaches kn.
+        // Only the call that brings the count to zero reaches FreeLockHandle.
         if (lockRefCount != 0)
         {
             return;
         }
-        kn();
+        FreeLockHandle();
     }
 
     [DebuggerStepThrough]

@@ -66,7 +66,7 @@ public unsafe class ModuleTests
         Assert.False(Module1.initializedPerProcess);
         // The lock goes with the last reference.
         Assert.Equal(0, Module1.lockRefCount);
-        Assert.Null(Module1.km());
+        Assert.Null(Module1.GetLockTarget());
         Module1.DomainUnload(null, null);
     }
 
@@ -84,13 +84,13 @@ public unsafe class ModuleTests
     public void EnterLockAndExitLockCount()
     {
         int count = Module1.lockRefCount;
-        object lockObject = Module1.km();
+        object lockObject = Module1.GetLockTarget();
         Assert.True(Module1.EnterLock());
         Assert.Equal(count + 1, Module1.lockRefCount);
-        Assert.Same(lockObject, Module1.km());
+        Assert.Same(lockObject, Module1.GetLockTarget());
         Module1.ExitLock();
         Assert.Equal(count, Module1.lockRefCount);
-        Assert.Same(lockObject, Module1.km());
+        Assert.Same(lockObject, Module1.GetLockTarget());
     }
 
     [Fact]
