@@ -366,7 +366,7 @@ partial class Module1
         return;
     }
 
-    internal static unsafe void* ho(void* ptr, uint n)
+    internal static unsafe void* Reallocate(void* ptr, uint n)
     {
         // An n of 0 frees ptr and returns null instead of calling realloc; any other n resizes.
         if (n != 0)
@@ -378,7 +378,7 @@ partial class Module1
     }
 
     /// <summary>
-    /// A hierarchical allocator over ho. A null ptr allocates a block of len bytes; a len of 0
+    /// A hierarchical allocator over Reallocate. A null ptr allocates a block of len bytes; a len of 0
     /// frees ptr and every block attached under it.
     /// </summary>
     internal static unsafe void* halloc(void* ptr, uint len)
@@ -388,7 +388,7 @@ partial class Module1
         // slot that points at this block (the parent's first-child field or a sibling's next).
         if (ptr == null)
         {
-            block = (void**)ho(null, len + 24);
+            block = (void**)Reallocate(null, len + 24);
             if (block == null)
             {
                 return null;
@@ -417,14 +417,14 @@ partial class Module1
                 ((void**)block[1])[2] = block[2];
             }
         }
-        ho((void*)block, 0);
+        Reallocate((void*)block, 0);
         return null;
     }
 
     /// <summary>
     /// A zeroed block of size bytes attached under pool, so that it is freed with pool.
     /// </summary>
-    internal static unsafe void* hq(uint size, void* pool)
+    internal static unsafe void* AllocateInPool(uint size, void* pool)
     {
         void* ptr;
         void** block;
@@ -460,7 +460,7 @@ partial class Module1
     /// length, 1 to 8 bytes; MASK_FIRST_BIT clears that marker bit, MASK_NONE keeps it. Returns 1,
     /// or the read's 0 or -1; a zero first byte is an error, -1.
     /// </summary>
-    internal static unsafe int ht(nestegg_io* io, ulong* value, ulong* length, vint_mask maskflag)
+    internal static unsafe int ReadVint(nestegg_io* io, ulong* value, ulong* length, vint_mask maskflag)
     {
         byte b;
         int num;
@@ -507,7 +507,7 @@ partial class Module1
     /// Reads a Xiph lace value: bytes are added up until one below 255, which counts too. consumed
     /// grows by the bytes read. Returns 1, or the read's 0 or -1.
     /// </summary>
-    internal static unsafe int ih(nestegg_io* io, ulong* value, uint* consumed)
+    internal static unsafe int ReadXiphLaceValue(nestegg_io* io, ulong* value, uint* consumed)
     {
         byte b;
         int num;
@@ -601,7 +601,7 @@ partial class Module1
         }
         // One extra byte holds the terminator. Example: length 5 allocates 6 bytes and sets ptr[5]
         // to 0.
-        ptr = (sbyte*)hq((uint)(length + 1), *(void**)((nint)ctx + 8));
+        ptr = (sbyte*)AllocateInPool((uint)(length + 1), *(void**)((nint)ctx + 8));
         num = StdioRead(*(nestegg_io**)ctx, ptr, (uint)length);
         if (num != 1)
         {
@@ -671,12 +671,12 @@ partial class Module1
         }
         // The id is read with no mask and the size with MASK_FIRST_BIT. Both are read straight
         // into the cache at offsets 16 and 24, so the next peek finds them there.
-        num = ht(*(nestegg_io**)ctx, (ulong*)((nint)ctx + 16), null, vint_mask.MASK_NONE);
+        num = ReadVint(*(nestegg_io**)ctx, (ulong*)((nint)ctx + 16), null, vint_mask.MASK_NONE);
         if (num != 1)
         {
             return num;
         }
-        num = ht(*(nestegg_io**)ctx, (ulong*)((nint)ctx + 24), null, vint_mask.MASK_FIRST_BIT);
+        num = ReadVint(*(nestegg_io**)ctx, (ulong*)((nint)ctx + 24), null, vint_mask.MASK_FIRST_BIT);
         if (num != 1)
         {
             return num;
@@ -711,7 +711,7 @@ partial class Module1
         ptr = sizes;
         while (n != 0)
         {
-            if ((num3 = ih(io, ptr, read)) != 1)
+            if ((num3 = ReadXiphLaceValue(io, ptr, read)) != 1)
             {
                 return num3;
             }

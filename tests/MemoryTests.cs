@@ -7,9 +7,9 @@ public unsafe class MemoryTests
     public void HallocFreesABlockWithEverythingUnderIt()
     {
         void* pool = Module1.h_malloc(16);
-        byte* child = (byte*)Module1.hq(32, pool);
-        byte* sibling = (byte*)Module1.hq(8, pool);
-        byte* grandchild = (byte*)Module1.hq(8, child);
+        byte* child = (byte*)Module1.AllocateInPool(32, pool);
+        byte* sibling = (byte*)Module1.AllocateInPool(8, pool);
+        byte* grandchild = (byte*)Module1.AllocateInPool(8, child);
         for (int i = 0; i < 32; i++)
         {
             Assert.Equal(0, child[i]);
@@ -19,12 +19,12 @@ public unsafe class MemoryTests
         Module1.h_free(child);
         sibling[0] = 1;
         Module1.h_free(pool);
-        // ho resizes, keeping the contents, and frees at size 0.
-        byte* block = (byte*)Module1.ho(null, 4);
+        // Reallocate resizes, keeping the contents, and frees at size 0.
+        byte* block = (byte*)Module1.Reallocate(null, 4);
         block[3] = 42;
-        block = (byte*)Module1.ho(block, 4096);
+        block = (byte*)Module1.Reallocate(block, 4096);
         Assert.Equal(42, block[3]);
-        Assert.True(Module1.ho(block, 0) == null);
+        Assert.True(Module1.Reallocate(block, 0) == null);
     }
 
     static T[] Read<T>(T* ptr, int count) where T : unmanaged
