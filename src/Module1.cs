@@ -363,7 +363,6 @@ partial class Module1
     internal static unsafe void h_free(void* ptr)
     {
         halloc(ptr, 0);
-        return;
     }
 
     internal static unsafe void* Reallocate(void* ptr, uint n)
@@ -417,7 +416,7 @@ partial class Module1
                 ((void**)block[1])[2] = block[2];
             }
         }
-        Reallocate((void*)block, 0);
+        Reallocate(block, 0);
         return null;
     }
 
@@ -533,7 +532,6 @@ partial class Module1
     internal static unsafe int StdioRead(nestegg_io* io, void* buffer, uint length)
     {
         _iobuf* b;
-        int result;
         b = *(_iobuf**)((nint)io + 16);
         // A short read still counts as success unless the stream reports an error or end of file.
         // The error check comes first, so a stream flagged both ways yields -1.
@@ -542,24 +540,21 @@ partial class Module1
             if (ferror(b) != 0)
             {
                 *(int*)io = -1;
-                result = -1;
-                return result;
+                return -1;
             }
             if (feof(b) != 0)
             {
                 *(int*)io = 0;
-                result = 0;
-                return result;
+                return 0;
             }
         }
         *(int*)io = 1;
-        result = 1;
-        return result;
+        return 1;
     }
 
     internal static unsafe int StdioSeek(nestegg_io* io, long offset, int whence)
     {
-        int num, num2, num3;
+        int num, num2;
         void* ptr;
         ptr = *(void**)((nint)io + 16);
         num = whence;
@@ -584,9 +579,8 @@ partial class Module1
             // stored in the status field at offset 4 of io.
             num2 = ~num2;
         }
-        num3 = num2;
-        *(int*)((nint)io + 4) = num3;
-        return num3;
+        *(int*)((nint)io + 4) = num2;
+        return num2;
     }
 
     internal static unsafe int ReadString(nestegg* ctx, sbyte** val, ulong length)
@@ -653,7 +647,7 @@ partial class Module1
     {
         int num;
         ulong num3;
-        num3 = (ulong)(*(long*)((nint)ctx + 16));
+        num3 = *(ulong*)((nint)ctx + 16);
         // An id and size cached by an earlier peek are returned without touching the stream. The
         // cache counts only when both are nonzero.
         if (num3 != 0 && *(long*)((nint)ctx + 24) != 0)
@@ -661,7 +655,7 @@ partial class Module1
             // Either out pointer may be null when the caller needs only one of the values.
             if (id != null)
             {
-                *(long*)id = (long)num3;
+                *id = num3;
             }
             if (size != null)
             {
@@ -705,9 +699,9 @@ partial class Module1
         uint alreadyRead;
         num = 0;
         num2 = 0;
-        // n counts every frame in the lace and must be at least 1. Adding ulong.MaxValue wraps it
-        // to n - 1, so the loop reads only n - 1 stored sizes.
-        n += ulong.MaxValue;
+        // n counts every frame in the lace and must be at least 1; the loop reads only the n - 1
+        // stored sizes.
+        n--;
         ptr = sizes;
         while (n != 0)
         {
@@ -718,7 +712,7 @@ partial class Module1
             num2 += *ptr;
             num++;
             ptr = (ulong*)((nint)ptr + 8);
-            n += ulong.MaxValue;
+            n--;
         }
         // The last size is what is left of the block after the bytes already read and the stored
         // sizes. Example: block 100, 10 bytes read, stored sizes 20 and 30 give 100 - 10 - 50 =
@@ -746,7 +740,7 @@ partial class Module1
             {
                 ptr = *(list_node**)((nint)ctx + 32);
                 *(nint*)((nint)ctx + 32) = *(nint*)ptr;
-                free((void*)ptr);
+                free(ptr);
                 if (*(nint*)((nint)ctx + 32) == 0)
                 {
                     break;
@@ -757,12 +751,12 @@ partial class Module1
         // ctx is freed last because both pointers are read from it.
         h_free(*(void**)((nint)ctx + 8));
         free(*(void**)ctx);
-        free((void*)ctx);
+        free(ctx);
     }
 
     internal static unsafe int nestegg_track_count(nestegg* ctx, uint* tracks)
     {
-        *(int*)tracks = *(int*)((nint)ctx + 224);
+        *tracks = *(uint*)((nint)ctx + 224);
         return 0;
     }
 
@@ -778,14 +772,14 @@ partial class Module1
                 ptr = *(frame**)((nint)pkt + 16);
                 *(nint*)((nint)pkt + 16) = *(nint*)((nint)ptr + 16);
                 free(*(void**)ptr);
-                free((void*)ptr);
+                free(ptr);
                 if (*(nint*)((nint)pkt + 16) == 0)
                 {
                     break;
                 }
             }
         }
-        free((void*)pkt);
+        free(pkt);
     }
 
     /// <summary>
@@ -799,7 +793,7 @@ partial class Module1
 
     internal static unsafe int nestegg_packet_tstamp(nestegg_packet* pkt, ulong* tstamp)
     {
-        *(long*)tstamp = *(long*)((nint)pkt + 8);
+        *tstamp = *(ulong*)((nint)pkt + 8);
         return 0;
     }
 
@@ -807,13 +801,13 @@ partial class Module1
     {
         frame* ptr;
         ptr = *(frame**)((nint)pkt + 16);
-        *(int*)count = 0;
+        *count = 0;
         // A packet with no frames leaves the count at 0.
         if (ptr != null)
         {
             while (true)
             {
-                *(int*)count = *(int*)count + 1;
+                (*count)++;
                 ptr = *(frame**)((nint)ptr + 16);
                 if (ptr == null)
                 {
@@ -833,14 +827,14 @@ partial class Module1
         uint num;
         ptr = *(frame**)((nint)pkt + 16);
         num = 0;
-        *(nint*)data = 0;
-        *(int*)length = 0;
+        *data = null;
+        *length = 0;
         while (ptr != null)
         {
             if (num == item)
             {
-                *(nint*)data = *(nint*)ptr;
-                *(int*)length = *(int*)((nint)ptr + 8);
+                *data = *(byte**)ptr;
+                *length = *(uint*)((nint)ptr + 8);
                 return 0;
             }
             num++;
@@ -855,7 +849,7 @@ partial class Module1
         // The copy length is the byte distance between the two pointers. memmove allows the ranges
         // to overlap, and the result points just past the last byte written.
         num = (uint)((nint)_Last - (nint)_First);
-        memmove((void*)_Dest, (void*)_First, num);
+        memmove(_Dest, _First, num);
         return (byte*)((int)num + (nint)_Dest);
     }
 
@@ -863,7 +857,7 @@ partial class Module1
     {
         uint num;
         num = (uint)((nint)_Last - (nint)_First);
-        memmove((void*)_Dest, (void*)_First, num);
+        memmove(_Dest, _First, num);
         return (byte*)((int)num + (nint)_Dest);
     }
 
@@ -873,7 +867,7 @@ partial class Module1
         // The distance is in bytes, not entries, because both pointers are cast to nint. The
         // result is one past the last copied entry.
         num = (uint)((nint)_Last - (nint)_First);
-        memmove((void*)_Dest, (void*)_First, num);
+        memmove(_Dest, _First, num);
         return (VP8.cue_entry*)((int)num + (nint)_Dest);
     }
 
@@ -883,9 +877,7 @@ partial class Module1
     /// </summary>
     internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
-        Exception innerException2;
-        innerException2 = nestedException;
-        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, innerException2);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
@@ -942,43 +934,36 @@ partial class Module1
     internal static void ResetEntered()
     {
         entered = 0;
-        return;
     }
 
     internal static void ResetUninitialized()
     {
         uninitialized = 0;
-        return;
     }
 
     internal static void ResetIsDefaultDomain()
     {
         isDefaultDomain = false;
-        return;
     }
 
     internal static void ResetPerAppDomainProgress()
     {
         perAppDomainProgress = CrtImplementationDetails.Progress.Uninitialized;
-        return;
     }
 
     internal static void ResetPerProcessProgress()
     {
         perProcessProgress = CrtImplementationDetails.Progress.Uninitialized;
-        return;
     }
 
     internal static void ResetVtablesProgress()
     {
         vtablesProgress = CrtImplementationDetails.Progress.Uninitialized;
-        return;
     }
 
     internal static void ResetNativeProgress()
     {
         nativeProgress = CrtImplementationDetails.Progress.Uninitialized;
-        return;
     }
 
     [SecuritySafeCritical]
@@ -986,7 +971,6 @@ partial class Module1
     {
         _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializePerProcess();
-        return;
     }
 
     [SecurityCritical]
@@ -995,7 +979,6 @@ partial class Module1
     {
         _ = SetHandleString((StringHandle*)pThis, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
-        return;
     }
 
     [SecurityCritical]
@@ -1167,7 +1150,6 @@ partial class Module1
                 cleanupModuleEventsRegistration = true;
             }
             InitializeAppDomain(pThis);
-            return;
         }
         catch (Exception ex)
         {
@@ -1177,7 +1159,6 @@ partial class Module1
             }
             // The thrown message is whatever the handle held when the failure occurred.
             ThrowModuleLoadException(GetHandleString((StringHandle*)pThis), ex);
-            return;
         }
         catch
         {
@@ -1186,7 +1167,6 @@ partial class Module1
                 Cleanup(pThis, null);
             }
             ThrowModuleLoadException(GetHandleString((StringHandle*)pThis), null);
-            return;
         }
     }
 
@@ -1350,13 +1330,11 @@ partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool flag;
         int num;
-        flag = true;
         num = 0;
         // Returns 1 only when the lock is obtained. Otherwise the list is left unset and 0 is
         // returned.
-        if (EnterLock() == flag)
+        if (EnterLock())
         {
             IntPtr value;
             // 128 bytes hold 32 entries, the capacity stored in __exit_list_size, so each slot is 4 bytes wide.
@@ -1375,9 +1353,7 @@ partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag;
-        flag = true;
-        if (EnterLock() == flag)
+        if (EnterLock())
         {
             IntPtr value;
             value = Marshal.AllocHGlobal(128);
